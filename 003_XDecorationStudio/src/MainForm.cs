@@ -266,7 +266,7 @@ internal sealed class MainForm : Form
 	private void FillLanguageMenu()
 	{
 		_languageMenu.DropDownItems.Clear();
-		AddLanguageItem(Loc.T("Automatisch (taal van Windows)", "Automatic (Windows language)"), LanguageChoice.Auto);
+		AddLanguageItem(Loc.T("Automatisch (taal van Windows)", "Automatic (Windows language)"), LanguageChoice.Automatic);
 		AddLanguageItem("Nederlands", LanguageChoice.Dutch);
 		AddLanguageItem("English", LanguageChoice.English);
 	}

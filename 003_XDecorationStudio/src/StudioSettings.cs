@@ -31,7 +31,7 @@ public sealed class StudioSettings
     public bool UpdateAlpha { get; set; } = AppLinks.DefaultUpdateAlpha;
 
     public string LastScreen { get; set; } = "";
-    public LanguageChoice Language { get; set; } = LanguageChoice.Auto;
+    public LanguageChoice Language { get; set; } = LanguageChoice.Automatic;
 
     /// <summary>
     /// Zero means no width has been stored yet.

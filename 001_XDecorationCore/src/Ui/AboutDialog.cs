@@ -48,7 +48,7 @@ public sealed class AboutDialog : Form
         Padding = new Padding(16);
 
         // The logo must exist before BuildContent places it in the layout.
-        UpdateLogo(DeviceDpi);
+        UpdateLogo(Dpi.Of(this));
         BuildContent();
 
         // taalwissel → dialoogje opnieuw opbouwen
@@ -59,7 +59,6 @@ public sealed class AboutDialog : Form
             _app = _factory();
             BuildContent();
         });
-        DpiChanged += (_, e) => UpdateLogo(e.DeviceDpiNew);
         _logo.Click += (_, _) => StartMotion();
         FormClosing += (_, _) => EndMotion();
     }
@@ -175,7 +174,7 @@ public sealed class AboutDialog : Form
             Rectangle btn = RectangleToClient(_logo.RectangleToScreen(_logo.ClientRectangle));
             // Falls back to the still logo when the package supplies no base part.
             _motion = new LogoMotion(this, _base ?? _logo.Image, _overlay, btn,
-                shape, DeviceDpi / 96f, EndMotion);
+                shape, Dpi.Of(this) / 96f, EndMotion);
             _motion.Begin();
             // The still logo is swapped for an empty bitmap of the same size so AutoSize keeps the
             // layout from shifting while it is hidden.
