@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using XDecoration.Core.Overlay;
 using XDecoration.Core.Package;
 using XDecoration.Core.Render;
 
@@ -100,9 +101,7 @@ public sealed class PreviewControl : Control
             scene.ComputeLevels(t, 1f, levels);
             for (int i = 0; i < levels.Length; i++) scene.DrawItem(fg, i, levels[i], 0, 0);
         }
-        // De algemene en de eigen doorzichtigheid van de versiering vermenigvuldigen elkaar.
-        float opacity = (1 - Math.Clamp(transparency, 0, 90) / 100f)
-                      * (1 - Math.Clamp(scene.Package.Manifest.Transparency, 0, 90) / 100f);
+        float opacity = new FadeOptions(transparency, false, 0, HoverMode.EdgeOnly, 0).Opacity(scene.Package.Manifest.Transparency, false);
         using var attrs = new ImageAttributes();
         attrs.SetColorMatrix(new ColorMatrix { Matrix33 = opacity });
         g.DrawImage(frame, new Rectangle(0, 0, w, h), 0, 0, w, h, GraphicsUnit.Pixel, attrs);
