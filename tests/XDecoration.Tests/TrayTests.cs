@@ -1,0 +1,93 @@
+using System.Reflection;
+using XDecoration.Core;
+using XDecoration.Core.Overlay;
+using XDecoration.Core.Package;
+using Xunit;
+
+namespace XDecoration.Tests;
+
+public class TrayTests
+{
+    [Fact]
+    public void Settings_SaveAndLoad_StyleForAScreen_AndNormalize()
+    {
+        var s = new AppSettings { DefaultStyle = "sneeuw", Thickness = 150, HoverMode = HoverMode.Circle, Language = LanguageChoice.English };
+        s.ScreenStyles[@"\\.\DISPLAY2"] = "geen";
+        SettingsStore.Save(s);
+        var loaded = SettingsStore.Load();
+        Assert.Equal((150, HoverMode.Circle, LanguageChoice.English), (loaded.Thickness, loaded.HoverMode, loaded.Language));
+        Assert.Equal("geen", loaded.StyleFor(@"\\.\DISPLAY2"));
+        Assert.Equal("sneeuw", loaded.StyleFor(@"\\.\DISPLAY1"));
+        loaded.Clone().ScreenStyles.Clear();
+        Assert.Single(loaded.ScreenStyles);
+
+        var wild = new AppSettings { Thickness = 5, BlinkSpeed = 1000, Brightness = 0, Transparency = 99, HoverTransparency = 1, HoverRadius = 9999, DefaultStyle = "" };
+        wild.Normalize();
+        Assert.Equal((50, 300, 10, 90, 10, 300, "rode-slinger-lampjes"),
+            (wild.Thickness, wild.BlinkSpeed, wild.Brightness, wild.Transparency, wild.HoverTransparency, wild.HoverRadius, wild.DefaultStyle));
+
+        File.WriteAllText(Path.Combine(CoreLog.Folder, "instellingen.json"), "{ kapot");
+        Assert.Equal("rode-slinger-lampjes", SettingsStore.Load().DefaultStyle);
+    }
+
+    /// <summary>Runs <paramref name="action"/> while a timer closes every message box it opens.</summary>
+    internal static int ClosingMessageBoxes(Action action)
+    {
+        int closed = 0;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) { f.Close(); closed++; }
+        };
+        timer.Start();
+        action();
+        return closed;
+    }
+
+    [Fact]
+    public void InstallFromFile_PutsAValidPackageInTheUserFolder_AndABrokenOneNowhere()
+    {
+        string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "xdeco-" + Guid.NewGuid())).FullName;
+        string target = Path.Combine(PackageLibrary.UserFolder, "geinstalleerd.xdeco");
+        try
+        {
+            string good = LibraryTests.SavePackage(dir, "geinstalleerd", "Geïnstalleerd");
+            File.Move(good, Path.Combine(dir, "andere-naam.xdeco"));
+            Assert.Equal(1, ClosingMessageBoxes(() => Program.InstallFromFile(Path.Combine(dir, "andere-naam.xdeco"), null)));
+            Assert.Equal("Geïnstalleerd", DecorationPackage.Load(target).DisplayName);
+
+            var before = Directory.GetFiles(PackageLibrary.UserFolder);
+            File.WriteAllText(Path.Combine(dir, "kapot.xdeco"), "geen zip");
+            Assert.Equal(1, ClosingMessageBoxes(() => Program.InstallFromFile(Path.Combine(dir, "kapot.xdeco"), null)));
+            Assert.Equal(before, Directory.GetFiles(PackageLibrary.UserFolder));
+        }
+        finally { Directory.Delete(dir, true); File.Delete(target); }
+    }
+
+    [Fact]
+    public void TrayMenu_OffersTheLibrary_AndChoosingAPackageStoresItAsDefault()
+    {
+        Environment.SetEnvironmentVariable("XDECORATION_UPDATE_FEED", $"http://127.0.0.1:{UpdateTests.FreePort()}/updates.json");
+        SettingsStore.Save(new AppSettings { Language = LanguageChoice.English });
+        Loc.SetChoice(LanguageChoice.English);
+        string blue = LibraryTests.SavePackage(PackageLibrary.UserFolder, "blauw", "Blauw");
+        var tray = new TrayContext();
+        try
+        {
+            var menu = (ContextMenuStrip)typeof(TrayContext).GetField("_menu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
+            var all = (ToolStripMenuItem)menu.Items[0];
+            Assert.Equal("Decoration (all screens)", all.Text);
+            var items = all.DropDownItems.OfType<ToolStripMenuItem>().ToList();
+            Assert.Equal(["Red garland with lights", "Blauw"], items.Select(i => i.Text));
+            Assert.True(items[0].Checked);
+
+            items[1].PerformClick();
+            Assert.Equal("blauw", SettingsStore.Load().DefaultStyle);
+        }
+        finally
+        {
+            tray.ExitThread();
+            File.Delete(blue);
+        }
+    }
+}
