@@ -130,6 +130,8 @@ sealed class TrayContext : ApplicationContext
         // the preview and clear the form reference before the reopen.
         _reopening = true;
         f.Close();
+        // Mono disposes a closed form only later; ShowSettings must find it disposed now.
+        f.Dispose();
         _reopening = false;
         ShowSettings(tab, working, autoStart, location);
     }
