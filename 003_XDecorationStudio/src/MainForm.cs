@@ -372,7 +372,7 @@ internal sealed class MainForm : Form
 
 	private void ApplyColumnWidths()
 	{
-		float scale = DeviceDpi / 96f;
+		float scale = Dpi.Of(this) / 96f;
 		// Breedten staan in pixels bij 96 dpi, zodat ze per scherm
 		// hetzelfde uitpakken.
 		int leftPx = (int)((_settings.LeftColumnWidth > 0 ? _settings.LeftColumnWidth : 340) * scale);
@@ -396,7 +396,7 @@ internal sealed class MainForm : Form
 	/// </summary>
 	private void RememberWindow()
 	{
-		float scale = DeviceDpi / 96f;
+		float scale = Dpi.Of(this) / 96f;
 		_settings.LastScreen = Screen.FromControl(this).DeviceName;
 		_settings.LeftColumnWidth = (int)(_outer.SplitterDistance / scale);
 		_settings.RightColumnWidth = (int)(_inner.Panel2.Width / scale);

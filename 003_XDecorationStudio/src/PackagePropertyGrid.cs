@@ -127,7 +127,7 @@ internal sealed class PercentSliderEditor : UITypeEditor
         var w = context?.Instance as Control;
         // Without a control as instance, 96 DPI is assumed. At 144 DPI the scale is 1.5, so the
         // 250-pixel panel becomes 375.
-        var scale = ((w?.DeviceDpi ?? 96) / 96f);
+        var scale = ((w is null ? 96 : Dpi.Of(w)) / 96f);
         // Below 96 DPI the layout is not shrunk, keeping the slider and label readable.
         return scale < 1f ? 1f : scale;
     }
