@@ -122,11 +122,11 @@ public sealed class ImageStripLayer : Layer
 {
     public override string TypeName => Loc.T("Afbeeldingsstrook", "Image strip");
 
-    [Category("Afbeelding"), DisplayName("Afbeelding"), Description("Een PNG uit dit pakketje, herhaald langs de rand."), TypeConverter(typeof(ImageNameConverter))]
+    [Category("Afbeeldingsstrook"), DisplayName("Afbeelding"), Description("Een PNG uit dit pakketje, herhaald langs de rand."), TypeConverter(typeof(ImageNameConverter))]
     public string Image { get; set; } = "";
 
-    [Category("Afbeelding"), DisplayName("Hoogte"), Description("px")] public float Height { get; set; } = 24f;
-    [Category("Afbeelding"), DisplayName("Verschuiving"), Description("Afstand van de slinger naar binnen (px).")] public float Offset { get; set; }
+    [Category("Afbeeldingsstrook"), DisplayName("Hoogte"), Description("px")] public float Height { get; set; } = 24f;
+    [Category("Afbeeldingsstrook"), DisplayName("Verschuiving"), Description("Afstand van de slinger naar binnen (px).")] public float Offset { get; set; }
 
     /// <summary>Elke tegel ligt met zijn midden op de verschoven slinger.</summary>
     internal override float Reach => Math.Abs(Offset) + Height / 2f;
