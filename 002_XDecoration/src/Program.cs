@@ -36,10 +36,11 @@ internal static class Program
             if (File.Exists(file) && int.TryParse(File.ReadAllText(file), out int pid) && pid != self.Id)
             {
                 using var other = Process.GetProcessById(pid);
-                if (!other.HasExited && other.ProcessName == self.ProcessName) return true;
+                // Een proces dat pas na het bestandje begon, heeft het niet geschreven: het id is hergebruikt.
+                if (!other.HasExited && other.StartTime <= File.GetLastWriteTime(file)) return true;
             }
         }
-        catch (ArgumentException) { /* dat proces bestaat niet meer */ }
+        catch (Exception) { /* dat proces bestaat niet meer */ }
         Directory.CreateDirectory(CoreLog.Folder);
         File.WriteAllText(file, self.Id.ToString());
         return false;
