@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using XDecoration.Core;
+using XDecoration.Core.Package;
 using Xunit;
 
 namespace XDecoration.Tests;
@@ -26,5 +28,25 @@ public class LocTests
             Assert.Equal(2, changes);
         }
         finally { Loc.Changed -= count; }
+    }
+
+    [Fact]
+    public void GridRows_NoLayerRowBearsItsCategorysName_AndExpandedRowsFollowTheLanguage()
+    {
+        foreach (var choice in new[] { LanguageChoice.Dutch, LanguageChoice.English })
+        {
+            Loc.SetChoice(choice);
+            // Mono's PropertyGrid hides a whole category when a row bears the category's name.
+            foreach (var (_, create) in Layer.Types)
+            {
+                var rows = TypeDescriptor.GetProperties(create()).Cast<PropertyDescriptor>().ToList();
+                Assert.Empty(rows.Select(p => Loc.Lookup(p.Category)).Intersect(rows.Select(p => Loc.Lookup(p.DisplayName))));
+            }
+        }
+        var sag = TypeDescriptor.GetConverter(typeof(PathSpec)).GetProperties(new PathSpec())!["Sag"]!;
+        Assert.Equal(("Sag", "How deep each swag sags (px)."), (sag.DisplayName, sag.Description));
+        Assert.Equal("English", TypeDescriptor.GetConverter(typeof(LocalizedText)).GetProperties(new LocalizedText())!["En"]!.DisplayName);
+        Loc.SetChoice(LanguageChoice.Dutch);
+        Assert.Equal("Doorhangen", TypeDescriptor.GetConverter(typeof(PathSpec)).GetProperties(new PathSpec())!["Sag"]!.DisplayName);
     }
 }

@@ -5,7 +5,7 @@ namespace XDecoration.Tests;
 
 public class OverlayTests
 {
-    private static List<Form> EdgeWindows() =>
+    internal static List<Form> EdgeWindows() =>
         Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.GetType().Name == "EdgeWindow").ToList();
 
     [Fact]

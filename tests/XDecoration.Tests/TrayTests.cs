@@ -30,19 +30,24 @@ public class TrayTests
         Assert.Equal("rode-slinger-lampjes", SettingsStore.Load().DefaultStyle);
     }
 
-    /// <summary>Runs <paramref name="action"/> while a timer closes every message box it opens.</summary>
-    internal static int ClosingMessageBoxes(Action action)
+    /// <summary>Runs <paramref name="action"/> while a timer hands every form it opens to <paramref name="answer"/>, until that says it answered.</summary>
+    internal static int Answering(Action action, Func<Form, bool> answer)
     {
-        int closed = 0;
+        var answered = new HashSet<Form>();
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) { f.Close(); closed++; }
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && !answered.Contains(f)).ToList())
+                if (answer(f)) answered.Add(f);
         };
         timer.Start();
         action();
-        return closed;
+        return answered.Count;
     }
+
+    /// <summary>Answers every message box that <paramref name="action"/> opens with <paramref name="result"/>.</summary>
+    internal static int ClosingMessageBoxes(Action action, DialogResult result = DialogResult.OK) =>
+        Answering(action, f => f.GetType().Name == "MessageBoxForm" && (f.DialogResult = result) == result);
 
     [Fact]
     public void InstallFromFile_PutsAValidPackageInTheUserFolder_AndABrokenOneNowhere()

@@ -44,8 +44,8 @@ public sealed class LightsLayer : MultiColorLayer
     [Category("Lampjes"), DisplayName("Spreiding"), Description("Willekeurige verschuiving van elk lampje (px).")]
     public float Jitter { get; set; }
 
-    [Category("Animatie"), DisplayName("Animatie")] public LightAnimation Animation { get; set; }
-    [Category("Animatie"), DisplayName("Snelheid"), Description("1 = normaal, 2 = twee keer zo snel.")] public float Speed { get; set; } = 1f;
+    [Category("Lampjes"), DisplayName("Animatie")] public LightAnimation Animation { get; set; }
+    [Category("Lampjes"), DisplayName("Snelheid"), Description("1 = normaal, 2 = twee keer zo snel.")] public float Speed { get; set; } = 1f;
     [Category("Kleuren"), DisplayName("Kleurvolgorde")] public ColorOrder ColorOrder { get; set; } = ColorOrder.OpVolgorde;
     [Category("Lampjes"), DisplayName("Gloed"), Description("Gloed rond het lampje (0 = geen, max. 3).")] public float Glow { get; set; } = 1f;
 

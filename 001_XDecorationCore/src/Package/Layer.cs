@@ -255,7 +255,7 @@ public sealed class ObjectsLayer : MultiColorLayer
     /// <summary>
     /// An empty name means no image is chosen.
     /// </summary>
-    [Category("Afbeelding"), DisplayName("Afbeelding"), Description("Alleen bij vorm Afbeelding: een PNG uit dit pakketje."), TypeConverter(typeof(ImageNameConverter))]
+    [Category("Hangers"), DisplayName("Afbeelding"), Description("Alleen bij vorm Afbeelding: een PNG uit dit pakketje."), TypeConverter(typeof(ImageNameConverter))]
     public string Image { get; set; } = "";
 
     /// <summary>

@@ -18,7 +18,7 @@ public sealed class PackageManifest
 }
 
 /// <summary>Hoe de versiering langs de randen hangt.</summary>
-[TypeConverter(typeof(ExpandableObjectConverter))]
+[TypeConverter(typeof(LocExpandableConverter))]
 public sealed class PathSpec
 {
     [Category("Ophangen"), DisplayName("Randen"),
@@ -41,7 +41,7 @@ public sealed class PathSpec
 }
 
 /// <summary>Een tekst in het Nederlands en het Engels.</summary>
-[TypeConverter(typeof(ExpandableObjectConverter))]
+[TypeConverter(typeof(LocExpandableConverter))]
 public sealed class LocalizedText
 {
     [DisplayName("Nederlands")]
@@ -56,6 +56,14 @@ public sealed class LocalizedText
         string own = Loc.T(Nl, En);
         return string.IsNullOrEmpty(own) ? Loc.T(En, Nl) : own;
     }
+}
+
+/// <summary>Klapt een waarde uit met de naam en beschrijving van elke rij in de gekozen taal.</summary>
+public sealed class LocExpandableConverter : ExpandableObjectConverter
+{
+    public override PropertyDescriptorCollection GetProperties(ITypeDescriptorContext? context, object value, Attribute[]? attributes) =>
+        new([.. base.GetProperties(context, value, attributes).Cast<PropertyDescriptor>().Select(p => TypeDescriptor.CreateProperty(
+            p.ComponentType, p, new DisplayNameAttribute(Loc.Lookup(p.DisplayName)!), new DescriptionAttribute(Loc.Lookup(p.Description)!)))]);
 }
 
 [Flags]
