@@ -356,7 +356,8 @@ sealed class TrayContext : ApplicationContext
         // Created first so the shell always has a folder to open, even before any package was
         // installed.
         Directory.CreateDirectory(PackageLibrary.UserFolder);
-        Process.Start(new ProcessStartInfo(PackageLibrary.UserFolder) { UseShellExecute = true });
+        try { Process.Start(new ProcessStartInfo(PackageLibrary.UserFolder) { UseShellExecute = true }); }
+        catch (Exception e) { CoreLog.Error("Map openen mislukt", e); }
     }
 
     void ShowSettings(int tab = 0, AppSettings? working = null, bool? autoStart = null, Point? location = null)

@@ -66,7 +66,7 @@ public class StudioTests : IDisposable
     private static ToolStripMenuItem Menu(Form form, params string[] path) => path.Aggregate((ToolStripMenuItem?)null, (item, text) =>
         (item?.DropDownItems ?? form.MainMenuStrip!.Items).OfType<ToolStripMenuItem>().Single(i => i.Text.Replace("&", "") == text))!;
 
-    private static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => Descendants(x).Prepend(x));
+    internal static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => Descendants(x).Prepend(x));
 
     /// <summary>Closes <paramref name="form"/>, discarding its changes.</summary>
     private static void Discard(Form form) => TrayTests.ClosingMessageBoxes(form.Close, DialogResult.No);
@@ -153,7 +153,7 @@ public class StudioTests : IDisposable
         Assert.Equal((PreviewBackground.Dark, 150, false), (stored.Background, stored.ZoomPercent, stored.Animate));
 
         Menu(form, "View", "Try on screen").PerformClick();
-        Assert.Equal(3, OverlayTests.EdgeWindows().Count);
+        Assert.Equal(Screen.AllScreens.Length * 3, OverlayTests.EdgeWindows().Count);
         Menu(form, "View", "Try on screen").PerformClick();
         Assert.Empty(OverlayTests.EdgeWindows());
         form.Close();

@@ -2,6 +2,7 @@ using System.Reflection;
 using XDecoration.Core;
 using XDecoration.Core.Overlay;
 using XDecoration.Core.Package;
+using XDecoration.Core.Ui;
 using Xunit;
 
 namespace XDecoration.Tests;
@@ -69,30 +70,95 @@ public class TrayTests
         finally { Directory.Delete(dir, true); File.Delete(target); }
     }
 
-    [Fact]
-    public void TrayMenu_OffersTheLibrary_AndChoosingAPackageStoresItAsDefault()
+    /// <summary>Runs <paramref name="test"/> with the tray program as Program starts it, in English.</summary>
+    private static void WithTray(Action<TrayContext, ContextMenuStrip> test)
     {
         Environment.SetEnvironmentVariable("XDECORATION_UPDATE_FEED", $"http://127.0.0.1:{UpdateTests.FreePort()}/updates.json");
         SettingsStore.Save(new AppSettings { Language = LanguageChoice.English });
         Loc.SetChoice(LanguageChoice.English);
-        string blue = LibraryTests.SavePackage(PackageLibrary.UserFolder, "blauw", "Blauw");
         var tray = new TrayContext();
+        try { test(tray, Private<ContextMenuStrip>(tray, "_menu")); }
+        finally { tray.ExitThread(); }
+    }
+
+    private static T Private<T>(object owner, string field) => (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    private static ToolStripMenuItem Item(ToolStripItemCollection items, string text) => items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+
+    /// <summary>Lets the timers run for <paramref name="ms"/> milliseconds.</summary>
+    internal static void Wait(int ms)
+    {
+        var until = DateTime.Now.AddMilliseconds(ms);
+        while (DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
+    }
+
+    [Fact]
+    public void TrayMenu_OffersTheLibrary_AndChoosingAPackageStoresItAsDefault()
+    {
+        string blue = LibraryTests.SavePackage(PackageLibrary.UserFolder, "blauw", "Blauw");
         try
         {
-            var menu = (ContextMenuStrip)typeof(TrayContext).GetField("_menu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
-            var all = (ToolStripMenuItem)menu.Items[0];
-            Assert.Equal("Decoration (all screens)", all.Text);
-            var items = all.DropDownItems.OfType<ToolStripMenuItem>().ToList();
-            Assert.Equal(["Red garland with lights", "Blauw"], items.Select(i => i.Text));
-            Assert.True(items[0].Checked);
+            WithTray((_, menu) =>
+            {
+                var all = (ToolStripMenuItem)menu.Items[0];
+                Assert.Equal("Decoration (all screens)", all.Text);
+                var items = all.DropDownItems.OfType<ToolStripMenuItem>().ToList();
+                Assert.Equal(["Red garland with lights", "Blauw"], items.Select(i => i.Text));
+                Assert.True(items[0].Checked);
 
-            items[1].PerformClick();
-            Assert.Equal("blauw", SettingsStore.Load().DefaultStyle);
+                items[1].PerformClick();
+                Assert.Equal("blauw", SettingsStore.Load().DefaultStyle);
+            });
         }
-        finally
+        finally { File.Delete(blue); }
+    }
+
+    [Fact]
+    public void SettingsDialog_PreviewsOnTheOverlay_ApplyAndOkStore_CancelRestores_AndTheFolderButtonLogsItsFailure()
+    {
+        WithTray((tray, menu) =>
         {
-            tray.ExitThread();
-            File.Delete(blue);
-        }
+            int TopHeight() => OverlayTests.EdgeWindows().Where(f => f.Top == Screen.PrimaryScreen!.Bounds.Top).Min(f => f.Height);
+            SettingsForm Open()
+            {
+                Item(menu.Items, "Settings...").PerformClick();
+                return Application.OpenForms.OfType<SettingsForm>().Single();
+            }
+            void Slide(SettingsForm f, int thickness) { Private<TrackBar>(f, "_thickness").Value = thickness; Wait(500); }
+            int normal = TopHeight();
+
+            var form = Open();
+            Slide(form, 200);
+            int thick = TopHeight();
+            Assert.True(thick > normal);
+            Assert.Equal(100, SettingsStore.Load().Thickness);
+            Private<Button>(form, "_apply").PerformClick();
+            Assert.Equal(200, SettingsStore.Load().Thickness);
+            Slide(form, 150);
+            Private<Button>(form, "_ok").PerformClick();
+            Assert.Equal(150, SettingsStore.Load().Thickness);
+            int stored = TopHeight();
+
+            form = Open();
+            Slide(form, 50);
+            Assert.True(TopHeight() < stored);
+            File.Delete(Path.Combine(CoreLog.Folder, CoreLog.FileName));
+            StudioTests.Descendants(form).OfType<Button>().Single(b => b.Text == "Folder with own decorations").PerformClick();
+            Assert.Contains("Map openen mislukt", File.ReadAllText(Path.Combine(CoreLog.Folder, CoreLog.FileName)));
+            Private<Button>(form, "_cancel").PerformClick();
+            Assert.Equal(stored, TopHeight());
+            Assert.Equal(150, SettingsStore.Load().Thickness);
+        });
+    }
+
+    [Fact]
+    public void About_OpensWithTheVersion()
+    {
+        WithTray((_, menu) =>
+        {
+            Item(Item(menu.Items, "Help").DropDownItems, "About X-Decoration...").PerformClick();
+            var about = Application.OpenForms.OfType<AboutDialog>().Single();
+            Assert.Contains(StudioTests.Descendants(about), c => c.Text == AppInfo.DisplayVersion);
+        });
     }
 }
