@@ -61,8 +61,6 @@ public class StudioTests : IDisposable
         return form;
     }
 
-    private static T Field<T>(Form form, string name) => (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-
     private static ToolStripMenuItem Menu(Form form, params string[] path) => path.Aggregate((ToolStripMenuItem?)null, (item, text) =>
         (item?.DropDownItems ?? form.MainMenuStrip!.Items).OfType<ToolStripMenuItem>().Single(i => i.Text.Replace("&", "") == text))!;
 
@@ -75,8 +73,8 @@ public class StudioTests : IDisposable
     public void Layers_AddEachKindFromTheMenu_Duplicate_Move_AndDeleteOnlyWhenConfirmed()
     {
         using var form = MainForm(null);
-        var layers = Field<ListBox>(form, "_layers");
-        foreach (var item in Field<ToolStripMenuItem>(form, "_layerAddMenu").DropDownItems.Cast<ToolStripItem>()) item.PerformClick();
+        var layers = TrayTests.Private<ListBox>(form, "_layers");
+        foreach (var item in TrayTests.Private<ToolStripMenuItem>(form, "_layerAddMenu").DropDownItems.Cast<ToolStripItem>()) item.PerformClick();
         Assert.Equal(new[] { typeof(TinselLayer) }.Concat(Layer.Types.Select(t => t.Create().GetType())), layers.Items.Cast<Layer>().Select(l => l.GetType()));
         Assert.Equal(layers.Items.Count - 1, layers.SelectedIndex);
 
@@ -125,12 +123,12 @@ public class StudioTests : IDisposable
             return true;
         }));
 
-        var grid = Field<PropertyGrid>(form, "_layerGrid");
+        var grid = TrayTests.Private<PropertyGrid>(form, "_layerGrid");
         var rows = TypeDescriptor.GetProperties(grid.SelectedObject!);
         rows["Shape"]!.SetValue(grid.SelectedObject, ObjectShape.Afbeelding);
         Assert.Contains("blauwe-bal.png", rows["Image"]!.Converter.GetStandardValues()!.Cast<string>());
         rows["Image"]!.SetValue(grid.SelectedObject, "blauwe-bal.png");
-        var pkg = Field<DecorationPackage>(form, "_pkg");
+        var pkg = TrayTests.Private<DecorationPackage>(form, "_pkg");
         using (var bmp = PreviewControl.RenderToBitmap(pkg, 400, 300, 1f))
             Assert.Contains(Enumerable.Range(0, 400 * 60).Select(i => bmp.GetPixel(i % 400, i / 400)), c => c.B > 240 && c.R + c.G < 20);
 
@@ -181,7 +179,7 @@ public class StudioTests : IDisposable
         string builtIn = Path.Combine(PackageLibrary.BuiltInFolder, "rode-slinger-lampjes.xdeco");
         Assert.True(File.Exists(builtIn));
         using var form = MainForm(builtIn);
-        Assert.Equal("rode-slinger-lampjes", Field<DecorationPackage>(form, "_pkg").Id);
+        Assert.Equal("rode-slinger-lampjes", TrayTests.Private<DecorationPackage>(form, "_pkg").Id);
         bool saved = true;
         Assert.Equal(1, TrayTests.Answering(() => saved = (bool)form.GetType().GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [false])!,
             f => f.GetType().Name == "DialogForm" && (f.DialogResult = DialogResult.Cancel) == DialogResult.Cancel));
@@ -197,7 +195,7 @@ public class StudioTests : IDisposable
 
         using var form = MainForm(file);
         var type = form.GetType();
-        var layers = Field<ListBox>(form, "_layers");
+        var layers = TrayTests.Private<ListBox>(form, "_layers");
         Assert.Equal(9, layers.Items.Count);
         Assert.IsType<TinselLayer>(layers.Items[0]);
 
