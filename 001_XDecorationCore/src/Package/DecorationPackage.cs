@@ -57,12 +57,13 @@ public sealed class DecorationPackage : IDisposable
             .Take(MaxImages))
         {
             // An image over 4 MiB is skipped silently, while one over 2048 px on a side throws in
-            // AddImage and aborts the whole load.
+            // AddImage and aborts the whole load, releasing the images added before it.
             if (entry.Length > MaxImageBytes) continue;
             using var s = entry.Open();
             // Only the file name is kept, so "images/a/x.png" and "images/x.png" share one key and
             // the later entry replaces the earlier.
-            pkg.AddImage(Path.GetFileName(entry.FullName), s);
+            try { pkg.AddImage(Path.GetFileName(entry.FullName), s); }
+            catch { pkg.Dispose(); throw; }
         }
         return pkg;
     }
@@ -79,7 +80,8 @@ public sealed class DecorationPackage : IDisposable
             foreach (var file in Directory.GetFiles(imgDir, "*.png").Take(MaxImages))
             {
                 using var f = File.OpenRead(file);
-                pkg.AddImage(Path.GetFileName(file), f);
+                try { pkg.AddImage(Path.GetFileName(file), f); }
+                catch { pkg.Dispose(); throw; }
             }
         return pkg;
     }

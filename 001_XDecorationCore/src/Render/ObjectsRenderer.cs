@@ -34,11 +34,12 @@ internal sealed class ObjectsRenderer : LayerRenderer
             var dir = p.Edge == Edge.Top ? new Vec(0, 1) : (p.Normal * 0.75f + new Vec(0, 0.66f)).Normalized;
             foreach (var c in anchors)
             {
+                // On side edges, hang-point placement skips anchors above half the scene depth,
+                // before they claim a cell.
+                if (p.Edge != Edge.Top && c.Y < s.Depth * 0.5f && l.Placement == Placement.Ophangpunten) continue;
                 // Anchors that fall in the same 3x3 cell are treated as duplicates, so shared
                 // corner anchors of adjacent paths get only one item.
                 if (!occ.Add(((int)c.X / 3, (int)c.Y / 3))) continue;
-                // On side edges, hang-point placement skips anchors above half the scene depth.
-                if (p.Edge != Edge.Top && c.Y < s.Depth * 0.5f && l.Placement == Placement.Ophangpunten) continue;
                 // Colours cycle in placement order across all paths, so a palette of 3 gives red,
                 // green, blue, red... regardless of which edge.
                 _items.Add((c, dir, cols[ci++ % cols.Length], Gfx.R(rng, -8f, 8f)));
@@ -67,9 +68,11 @@ internal sealed class ObjectsRenderer : LayerRenderer
         using var pen = new Pen(L.StringColor, Math.Max(0.8f, 1.1f * K));
         foreach (var (c, dir, color, tilt) in _items)
         {
-            // Only the anchor point is tested against the clip, so a shape whose anchor lies just
-            // outside is not drawn here.
-            if (!clip.Contains(c.P)) continue;
+            // The whole reach, from the anchor along the string to past the shape, is tested
+            // against the clip, so a shape whose anchor lies outside still draws its visible part.
+            Vec end = c + dir * (hang + size);
+            var reach = RectangleF.FromLTRB(Math.Min(c.X, end.X), Math.Min(c.Y, end.Y), Math.Max(c.X, end.X), Math.Max(c.Y, end.Y));
+            if (!clip.IntersectsWith(RectangleF.Inflate(reach, size, size))) continue;
             // Bows sit directly on the anchor with no string and ignore the hang direction.
             if (L.Shape == ObjectShape.Strik) { DrawBow(g, c, size, color, tilt); continue; }
             Vec ts = c + dir * hang;

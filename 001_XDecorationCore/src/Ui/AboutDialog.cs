@@ -76,6 +76,7 @@ public sealed class AboutDialog : Form
         }
 
         var f = Font;
+        var title = new Font(f.FontFamily, f.Size * 1.6f, FontStyle.Bold);
         var text = new TableLayoutPanel
         {
             ColumnCount = 2,
@@ -97,7 +98,7 @@ public sealed class AboutDialog : Form
         col.Controls.Add(new Label
         {
             Text = app.ProductName,
-            Font = new Font(f.FontFamily, f.Size * 1.6f, FontStyle.Bold),
+            Font = title,
             AutoSize = true,
             Margin = new Padding(0, 0, 0, 2),
         });
@@ -130,6 +131,8 @@ public sealed class AboutDialog : Form
 
         // This font is shared by every label in the details table.
         var bold = new Font(f, FontStyle.Bold);
+        // Both fonts go with the content, which a language switch replaces.
+        text.Disposed += (_, _) => { title.Dispose(); bold.Dispose(); };
         AddRow(details, bold, Loc.T("Versie:", "Version:"), Plain(app.DisplayVersion));
         AddRow(details, bold, Loc.T("Ontwikkeld door:", "Developed by:"),
             Stack(Plain("Northwind Studio"), Link(AppIdentity.StripScheme(app.DeveloperUrl), app.DeveloperUrl)));
@@ -225,7 +228,9 @@ public sealed class AboutDialog : Form
         using var stream = _app.Logo(size);
         if (stream is null) return;
 
-        Image image = Image.FromStream(stream);
+        // GDI+ needs an image's stream open for as long as the image lives, so the logo is a copy.
+        using Image raw = Image.FromStream(stream);
+        Image image = new Bitmap(raw);
         if (size != wanted)
         {
             // tussenformaat: omlaag schalen naar de gewenste maat
