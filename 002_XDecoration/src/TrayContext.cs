@@ -215,7 +215,9 @@ sealed class TrayContext : ApplicationContext
         _menu.Items.Add(new ToolStripMenuItem(Loc.T("Versiering toevoegen...", "Add a decoration..."), null,
             (_, _) => AddPackage(null)));
         var settingsItem = new ToolStripMenuItem(Loc.T("Instellingen...", "Settings..."), null, (_, _) => ShowSettings());
-        settingsItem.Font = new Font(settingsItem.Font, FontStyle.Bold);
+        var bold = settingsItem.Font = new Font(settingsItem.Font, FontStyle.Bold);
+        // Disposing an item leaves a font set on it alone, so this one goes with the item.
+        settingsItem.Disposed += (_, _) => bold.Dispose();
         _menu.Items.Add(settingsItem);
         _menu.Items.Add(BuildLanguageMenu());
         _menu.Items.Add(BuildHelpMenu());
