@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using XDecoration.Core.Package;
 
 namespace XDecoration.Core.Render;
@@ -23,7 +20,7 @@ public readonly record struct Vec(float X, float Y)
     public Vec Normalized => Length < 1e-5f ? new Vec(0, 0) : this * (1f / Length);
     public Vec Rotate(float deg)
     {
-        float r = deg * (float)Math.PI / 180f, c = MathF.Cos(r), s = MathF.Sin(r);
+        float r = deg * MathF.PI / 180f, c = MathF.Cos(r), s = MathF.Sin(r);
         return new Vec(X * c - Y * s, X * s + Y * c);
     }
     public PointF P => new PointF(X, Y);
@@ -95,9 +92,9 @@ public sealed class EdgePath
 
     /// <summary>
     /// Build an edge path from <paramref name="start"/> to <paramref name="end"/> (window-space).
-    /// <para>Géométrie : polyligne d'ancres espacées d'environ <c>span</c> (au moins 20 px), avec
-    /// une flèche parabolique <c>4·t·(1-t)</c> entre chaque paire, vers <paramref name="normal"/>,
-    /// plafonnée à 30 % de la longueur du segment.</para>
+    /// <para>Geometry: a polyline of anchors about <c>span</c> apart (at least 20 px), with a
+    /// parabolic sag <c>4·t·(1-t)</c> between each pair, towards <paramref name="normal"/>,
+    /// capped at 30% of the segment length.</para>
     /// </summary>
     public static EdgePath Build(Edge edge, Vec start, Vec end, Vec normal, float span, float sag)
     {

@@ -39,7 +39,7 @@ internal static class Gfx
     /// </summary>
     public sealed class PenCache : IDisposable
     {
-        private readonly Dictionary<(int col, int breadthCellx20), Pen> _pens = new();
+        private readonly Dictionary<(int argb, int widthTwentieths), Pen> _pens = new();
 
         public Pen Get(Color c, float width)
         {

@@ -46,7 +46,7 @@ sealed class TinselRenderer : LayerRenderer
         // Seeding from the scene and layer gives the same random layout on every rebuild for the
         // same input.
         var rnd = new Random(s.Seed(l));
-        var colors = L.SafeColors(new Color[] { Color.FromArgb(200, 14, 24) });
+        var colors = L.SafeColors(Color.FromArgb(200, 14, 24));
         float radius = Math.Clamp(L.Radius, 0f, 80f) * K;
         float smin = Math.Clamp(L.StrandMin, 1f, 120f) * K;
         // Taking the larger of StrandMax and StrandMin keeps smax at least smin, so the random
@@ -143,7 +143,7 @@ sealed class PineRenderer : LayerRenderer
     {
         L = l;
         var rnd = new Random(s.Seed(l));
-        var greens = l.SafeColors(new Color[] { Color.FromArgb(28, 92, 44) });
+        var greens = l.SafeColors(Color.FromArgb(28, 92, 44));
         float len = Math.Clamp(l.NeedleLength, 2f, 80f) * K;
         float density = Math.Clamp(l.Density, .3f, 8f);   // needles per pixel of path
         float w = Math.Clamp(l.NeedleWidth, .3f, 6f) * K;

@@ -157,8 +157,8 @@ internal sealed class SnowRenderer : LayerRenderer
             float phase = Gfx.R(rng, 0, 6.28f), phase2 = Gfx.R(rng, 0, 6.28f);
             var outer = new List<PointF>(); var inner = new List<PointF>();
             // Hooguit ongeveer 1500 punten per pad
-            int slab = Math.Max(1, p.Samples.Count / 1500);
-            for (int i = 0; i < p.Samples.Count; i += slab)
+            int step = Math.Max(1, p.Samples.Count / 1500);
+            for (int i = 0; i < p.Samples.Count; i += step)
             {
                 float arc = p.Arc[i];
                 var n = p.Normal;

@@ -99,8 +99,8 @@ internal sealed class LightsRenderer : LayerRenderer
     {
         if (!L.Socket) return;
         using var sb = new SolidBrush(L.SocketColor);
-        using var rim = new Pen(Gfx.Shade(L.SocketColor, 0.5f), (float)Math.Max(0.7f, 0.6f * K));
-        using var ridge = new Pen(Gfx.Lighten(L.SocketColor, 0.25f), (float)Math.Max(0.6f, 0.5f * K));
+        using var rim = new Pen(Gfx.Shade(L.SocketColor, 0.5f), Math.Max(0.7f, 0.6f * K));
+        using var ridge = new Pen(Gfx.Lighten(L.SocketColor, 0.25f), Math.Max(0.6f, 0.5f * K));
         foreach (var (t, e) in _sockets)
         {
             if (!clip.Contains(t.P)) continue;
@@ -172,7 +172,7 @@ internal sealed class LightsRenderer : LayerRenderer
         g.FillPath(fill, path);
         if (L.Shape == BulbShape.C9)
         {
-            using var glass = new Pen(Color.FromArgb((int)(50 + 90 * str), 255, 255, 255), (float)Math.Max(0.6f, w * 0.06f));
+            using var glass = new Pen(Color.FromArgb((int)(50 + 90 * str), 255, 255, 255), Math.Max(0.6f, w * 0.06f));
             g.DrawBezier(glass, -w * 0.20f, -h * 0.35f, -w * 0.32f, -h * 0.1f, -w * 0.28f, h * 0.15f, -w * 0.10f, h * 0.38f);
             g.DrawBezier(glass, w * 0.08f, -h * 0.38f, w * 0.14f, -h * 0.1f, w * 0.12f, h * 0.15f, w * 0.04f, h * 0.40f);
         }

@@ -113,7 +113,7 @@ internal sealed class ObjectsRenderer : LayerRenderer
         // the shaded rim.
         using var body = new PathGradientBrush(path) { CenterPoint = new PointF(c.X - r * 0.35f, c.Y - r * 0.35f), CenterColor = Gfx.Lighten(color, 0.35f), SurroundColors = new[] { Gfx.Shade(color, 0.45f) }, FocusScales = new PointF(0.2f, 0.2f) };
         g.FillPath(body, path);
-        using var rim = new Pen(Gfx.Alpha(Gfx.Shade(color, 0.35f), 0.8f), (float)Math.Max(0.8f, r * 0.06f));
+        using var rim = new Pen(Gfx.Alpha(Gfx.Shade(color, 0.35f), 0.8f), Math.Max(0.8f, r * 0.06f));
         g.DrawEllipse(rim, rect);
         if (L.Shine)
         {
@@ -133,7 +133,7 @@ internal sealed class ObjectsRenderer : LayerRenderer
         var dark = Gfx.Shade(color, 0.55f);
         using var loop = new SolidBrush(color);
         using var tail = new SolidBrush(dark);
-        using var outline = new Pen(Gfx.Shade(color, 0.4f), (float)Math.Max(0.7f, r * 0.06f));
+        using var outline = new Pen(Gfx.Shade(color, 0.4f), Math.Max(0.7f, r * 0.06f));
         var left = new[] { new PointF(-r * 0.1f, 0), new PointF(-r * 0.55f, r * 1.05f), new PointF(-r * 0.30f, r * 0.95f), new PointF(-r * 0.15f, r * 1.10f), new PointF(r * 0.05f, 0) };
         // The right tail mirrors the left across the vertical axis.
         var right = left.Select(p => new PointF(-p.X, p.Y)).ToArray();
@@ -172,7 +172,7 @@ internal sealed class ObjectsRenderer : LayerRenderer
         path.AddPolygon(pts);
         using var fill = new PathGradientBrush(path) { CenterPoint = c.P, CenterColor = Gfx.Lighten(color, 0.55f), SurroundColors = new[] { Gfx.Shade(color, 0.8f) } };
         g.FillPath(fill, path);
-        using var pen = new Pen(Gfx.Shade(color, 0.5f), (float)Math.Max(0.7f, R * 0.06f)) { LineJoin = LineJoin.Round };
+        using var pen = new Pen(Gfx.Shade(color, 0.5f), Math.Max(0.7f, R * 0.06f)) { LineJoin = LineJoin.Round };
         g.DrawPath(pen, path);
     }
 
@@ -189,7 +189,7 @@ internal sealed class ObjectsRenderer : LayerRenderer
                    LinearGradientMode.Horizontal))
             g.FillEllipse(body, box);
 
-        using var spine = new Pen(Color.FromArgb(200, 55, 30, 12), (float)Math.Max(0.7f, size * 0.035f));
+        using var spine = new Pen(Color.FromArgb(200, 55, 30, 12), Math.Max(0.7f, size * 0.035f));
         for (int ring = 0; ring < 6; ring++)
         {
             // Six rows from near the top to near the bottom; ring 0 at y = -h/2 + h*0.7/6.5.

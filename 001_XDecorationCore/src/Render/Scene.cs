@@ -55,11 +55,10 @@ public sealed class Scene : IDisposable
         // When no edges are selected, all edges are used rather than drawing nothing; the bottom
         // edge never gets a path.
         var edges = p.Edges == Edges.Geen ? Edges.Alle : p.Edges;
-        float off = inset;
         // Each normal points inward, away from its edge, so layers hang into the window.
-        if ((edges & Edges.Boven) != 0)  Paths.Add(EdgePath.Build(Edge.Top,   new Vec(off, off), new Vec(width - off, off), new Vec(0, 1), span, sag));
-        if ((edges & Edges.Links) != 0)  Paths.Add(EdgePath.Build(Edge.Left,  new Vec(off, off), new Vec(off, height - off), new Vec(1, 0), span, sag));
-        if ((edges & Edges.Rechts) != 0) Paths.Add(EdgePath.Build(Edge.Right, new Vec(width - off, off), new Vec(width - off, height - off), new Vec(-1, 0), span, sag));
+        if ((edges & Edges.Boven) != 0)  Paths.Add(EdgePath.Build(Edge.Top,   new Vec(inset, inset), new Vec(width - inset, inset), new Vec(0, 1), span, sag));
+        if ((edges & Edges.Links) != 0)  Paths.Add(EdgePath.Build(Edge.Left,  new Vec(inset, inset), new Vec(inset, height - inset), new Vec(1, 0), span, sag));
+        if ((edges & Edges.Rechts) != 0) Paths.Add(EdgePath.Build(Edge.Right, new Vec(width - inset, inset), new Vec(width - inset, height - inset), new Vec(-1, 0), span, sag));
 
         int li = 0;
         foreach (var l in layers)
@@ -81,10 +80,9 @@ public sealed class Scene : IDisposable
     {
         // The seed depends on the package seed, the layer index and the window size, so the random
         // layout stays the same between frames and changes when the size changes.
-        int basis = (Package.Manifest.Path?.Seed ?? 1) * 7919
-                  + Package.Manifest.Layers.IndexOf(l) * 104729
-                  + Width * 31 + Height * 17;
-        return basis;
+        return (Package.Manifest.Path?.Seed ?? 1) * 7919
+             + Package.Manifest.Layers.IndexOf(l) * 104729
+             + Width * 31 + Height * 17;
     }
 
     /// <summary>
