@@ -65,8 +65,7 @@ public sealed class AboutDialog : Form
 
     private void BuildContent()
     {
-        var app = _app;
-        Text = Loc.F("Over {0}", "About {0}", app.ProductName);
+        Text = Loc.F("Over {0}", "About {0}", _app.ProductName);
 
         if (_content is not null)
         {
@@ -97,16 +96,16 @@ public sealed class AboutDialog : Form
         };
         col.Controls.Add(new Label
         {
-            Text = app.ProductName,
+            Text = _app.ProductName,
             Font = title,
             AutoSize = true,
             Margin = new Padding(0, 0, 0, 2),
         });
-        if (!string.IsNullOrWhiteSpace(app.Slogan))
+        if (!string.IsNullOrWhiteSpace(_app.Slogan))
         {
             col.Controls.Add(new Label
             {
-                Text = app.Slogan,
+                Text = _app.Slogan,
                 ForeColor = Color.FromArgb(90, 90, 90),
                 AutoSize = true,
                 Margin = new Padding(1, 0, 0, 6),
@@ -114,7 +113,7 @@ public sealed class AboutDialog : Form
         }
         col.Controls.Add(new Label
         {
-            Text = app.Description,
+            Text = _app.Description,
             AutoSize = true,
             Margin = new Padding(1, 0, 0, 18),
         });
@@ -133,13 +132,13 @@ public sealed class AboutDialog : Form
         var bold = new Font(f, FontStyle.Bold);
         // Both fonts go with the content, which a language switch replaces.
         text.Disposed += (_, _) => { title.Dispose(); bold.Dispose(); };
-        AddRow(details, bold, Loc.T("Versie:", "Version:"), Plain(app.DisplayVersion));
+        AddRow(details, bold, Loc.T("Versie:", "Version:"), Plain(_app.DisplayVersion));
         AddRow(details, bold, Loc.T("Ontwikkeld door:", "Developed by:"),
-            Stack(Plain("Northwind Studio"), Link(AppIdentity.StripScheme(app.DeveloperUrl), app.DeveloperUrl)));
+            Stack(Plain("Northwind Studio"), Link(AppIdentity.StripScheme(_app.DeveloperUrl), _app.DeveloperUrl)));
         AddRow(details, bold, Loc.T("Met hulp van:", "With help from:"),
             Stack(Plain(Loc.T("Claude van Anthropic", "Claude by Anthropic")),
-                Link(AppIdentity.StripScheme(app.ClaudeUrl), app.ClaudeUrl)));
-        AddRow(details, bold, Loc.T("Buildmoment:", "Build time:"), Plain(app.BuildMoment));
+                Link(AppIdentity.StripScheme(_app.ClaudeUrl), _app.ClaudeUrl)));
+        AddRow(details, bold, Loc.T("Buildmoment:", "Build time:"), Plain(_app.BuildMoment));
         col.Controls.Add(details);
         text.Controls.Add(col, 1, 0);
 
@@ -174,9 +173,9 @@ public sealed class AboutDialog : Form
         try
         {
             // The logo's bounds in form client coordinates, where the motion draws over it.
-            Rectangle btn = RectangleToClient(_logo.RectangleToScreen(_logo.ClientRectangle));
+            Rectangle logoBounds = RectangleToClient(_logo.RectangleToScreen(_logo.ClientRectangle));
             // Falls back to the still logo when the package supplies no base part.
-            _motion = new LogoMotion(this, _base ?? _logo.Image, _overlay, btn,
+            _motion = new LogoMotion(this, _base ?? _logo.Image, _overlay, logoBounds,
                 shape, Dpi.Of(this) / 96f, EndMotion);
             _motion.Begin();
             // The still logo is swapped for an empty bitmap of the same size so AutoSize keeps the
