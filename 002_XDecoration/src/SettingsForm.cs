@@ -360,16 +360,16 @@ internal sealed class SettingsForm : Form {
     }
 
     private Control BuildButtons() {
-        FlowLayoutPanel grid = new() { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill, Margin = new Padding(0, 8, 0, 0) };
-        grid.Controls.Add(_apply);
-        grid.Controls.Add(_cancel);
-        grid.Controls.Add(_ok);
-        return grid;
+        FlowLayoutPanel buttons = new() { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill, Margin = new Padding(0, 8, 0, 0) };
+        buttons.Controls.Add(_apply);
+        buttons.Controls.Add(_cancel);
+        buttons.Controls.Add(_ok);
+        return buttons;
     }
 
     private Control[] AddTrackRow(TableLayoutPanel t, string label, TrackBar bar, Label value, string unit = "%") {
-        Label l1 = NewLabel(label);
-        t.Controls.Add(l1);
+        Label caption = NewLabel(label);
+        t.Controls.Add(caption);
         t.Controls.Add(bar);
         t.Controls.Add(value);
         bar.ValueChanged += (_, _) => {
@@ -387,7 +387,7 @@ internal sealed class SettingsForm : Form {
             }
             Changed();
         };
-        return [l1, bar, value];
+        return [caption, bar, value];
     }
 
     private void UpdateHoverControls() {

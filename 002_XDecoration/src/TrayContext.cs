@@ -9,8 +9,8 @@ using XDecoration.Core.Update;
 namespace XDecoration;
 
 /// <summary>
-/// The whole application: a tray icon and the neon rainbow around the screen. The tray menu is
-/// rebuilt every time it opens, so language, screens and the package library are always in step.
+/// The whole application: a tray icon and the decoration along the screen edges. The tray menu
+/// is rebuilt every time it opens, so language, screens and the package library are always in step.
 /// </summary>
 sealed class TrayContext : ApplicationContext
 {
@@ -280,9 +280,7 @@ sealed class TrayContext : ApplicationContext
                 if (parent.DropDownItems.Count > 0) parent.DropDownItems.Add(new ToolStripSeparator());
                 separated = true;
             }
-            // The lambda captures this local so each item installs its own package.
-            var pkg = p;
-            parent.DropDownItems.Add(new ToolStripMenuItem(p.DisplayName, null, (_, _) => click(pkg))
+            parent.DropDownItems.Add(new ToolStripMenuItem(p.DisplayName, null, (_, _) => click(p))
             { Checked = isChecked(p) });
         }
     }
