@@ -29,9 +29,9 @@ internal sealed class MainForm : Form
 	/// </summary>
 	private string _autoIdFor = "";
 
-	private XDecoration.Core.Update.UpdateWindow? _updateForm;
+	private UpdateWindow? _updateForm;
 
-	private readonly XDecoration.Core.Update.UpdateStartup _updateStartup;
+	private readonly UpdateStartup _updateStartup;
 
 	private readonly SplitContainer _outer, _inner;
 	private readonly PropertyGrid _infoGrid = new() { Dock = DockStyle.Fill, ToolbarVisible = false, HelpVisible = true, PropertySort = PropertySort.Categorized };
@@ -58,7 +58,7 @@ internal sealed class MainForm : Form
 	public MainForm(string? file)
 	{
 		Text = "X-Decoration Studio";
-		this.Icon = AppInfo.AppIconFull();
+		Icon = AppInfo.AppIconFull();
 		// Must run before any Loc.Bind call further down so bound texts start in the saved
 		// language.
 		Loc.Init(_settings.Language);
@@ -110,7 +110,7 @@ internal sealed class MainForm : Form
 		LiveEdit.Changed += OnLiveEdit;
 		Loc.Changed += OnLanguageChanged;
 
-		_updateStartup = new XDecoration.Core.Update.UpdateStartup(
+		_updateStartup = new UpdateStartup(
 			UpdateOptionsNow, () => _settings.CheckUpdates, () => this);
 		Shown += (_, _) => _updateStartup.Start();
 
@@ -209,12 +209,10 @@ internal sealed class MainForm : Form
 		// so labels and rounding must stay in step.
 		foreach (var pct in new[] { 50, 75, 100, 150, 200 })
 		{
-			// Copy per iteration so each click handler captures its own zoom value.
-			int zoom = pct;
 			_zoomMenu.DropDownItems.Add(new ToolStripMenuItem($"{pct}%", null, (_, _) =>
 			{
-				_preview.Zoom = zoom / 100f;
-				_settings.ZoomPercent = zoom;
+				_preview.Zoom = pct / 100f;
+				_settings.ZoomPercent = pct;
 				_settings.Save();
 				UpdateViewChecks();
 			}));
@@ -257,9 +255,8 @@ internal sealed class MainForm : Form
 		foreach (var (name, make) in Layer.Types)
 		{
 			// Each item calls the factory on click, so every added layer is a new instance.
-			var factory = make;
-			_layerAddMenu.DropDownItems.Add(new ToolStripMenuItem(name, null, (_, _) => AddLayer(factory())));
-			_addButtonMenu.Items.Add(name, null, (_, _) => AddLayer(factory()));
+			_layerAddMenu.DropDownItems.Add(new ToolStripMenuItem(name, null, (_, _) => AddLayer(make())));
+			_addButtonMenu.Items.Add(name, null, (_, _) => AddLayer(make()));
 		}
 	}
 
@@ -278,11 +275,10 @@ internal sealed class MainForm : Form
 		// background independent of the translated text.
 		foreach (var bg in Enum.GetValues<PreviewBackground>())
 		{
-			var bg2 = bg;
 			_bgMenu.DropDownItems.Add(new ToolStripMenuItem(bg.ToString().Display(), null, (_, _) =>
 			{
-				_preview.Background = bg2;
-				_settings.Background = bg2;
+				_preview.Background = bg;
+				_settings.Background = bg;
 				_settings.Save();
 				UpdateViewChecks();
 			}) { Tag = bg });
@@ -293,7 +289,7 @@ internal sealed class MainForm : Form
 	{
 		// Only one update window at a time; a second request brings the open one forward.
 		if (_updateForm is { IsDisposed: false }) { _updateForm.Activate(); return; }
-		_updateForm = new XDecoration.Core.Update.UpdateWindow(UpdateOptionsNow());
+		_updateForm = new UpdateWindow(UpdateOptionsNow());
 		// Clears the field on close so the next request creates a new window.
 		_updateForm.FormClosed += (_, _) => _updateForm = null;
 		_updateForm.Show(this);
@@ -453,9 +449,8 @@ internal sealed class MainForm : Form
 		_templates.Reload();
 		foreach (var tpl in _templates.Sorted)
 		{
-			var copy = tpl;
 			_templatesMenu.DropDownItems.Add(new ToolStripMenuItem(tpl.DisplayName + (tpl.IsBuiltIn ? "" : Loc.T(" (eigen)", " (own)")),
-				null, (_, _) => NewFromTemplate(copy)));
+				null, (_, _) => NewFromTemplate(tpl)));
 		}
 		if (_templatesMenu.DropDownItems.Count == 0)
 			_templatesMenu.DropDownItems.Add(new ToolStripMenuItem(Loc.T("(geen sjablonen gevonden)", "(no templates found)")) { Enabled = false });
@@ -645,7 +640,7 @@ internal sealed class MainForm : Form
 		try
 		{
 			var row = grid.SelectedGridItem;
-			row?.GetType().GetMethod("Refresh", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public, null, Type.EmptyTypes, null)?.Invoke(row, null);
+			row?.GetType().GetMethod("Refresh", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null)?.Invoke(row, null);
 		}
 		catch { }
 		UpdateEditText(grid);
@@ -805,11 +800,10 @@ internal sealed class MainForm : Form
 		// Built each time the menu opens, so it lists the package's current images.
 		foreach (var name in _pkg.Images.Keys.OrderBy(k => k))
 		{
-			var n = name;
-			_removeImageMenu.DropDownItems.Add(new ToolStripMenuItem(n, null, (_, _) =>
+			_removeImageMenu.DropDownItems.Add(new ToolStripMenuItem(name, null, (_, _) =>
 			{
 				// Layers that still refer to the removed name are left as they are.
-				if (_pkg.Images.Remove(n, out var bmp)) bmp.Dispose();
+				if (_pkg.Images.Remove(name, out var bmp)) bmp.Dispose();
 				MarkDirty();
 			}));
 		}

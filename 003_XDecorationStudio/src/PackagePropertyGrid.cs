@@ -59,7 +59,7 @@ internal sealed class EditorAwareObject : ICustomTypeDescriptor
         /// One editor and one converter are shared by every color property in every wrapper.
         /// </summary>
         private static readonly AdvancedColorEditor Editor = new();
-        private static readonly TypeConverter Converter_    = new NoListColorConverter();
+        private static readonly TypeConverter NoListConverter = new NoListColorConverter();
 
         // Alleen eigenschappen van het type Color krijgen de eigen editor en converter.
         private bool IsColor => _p.PropertyType == typeof(Color);
@@ -76,7 +76,7 @@ internal sealed class EditorAwareObject : ICustomTypeDescriptor
         public override string Description => Loc.Lookup(_p.Description)!;
 
         // Voor kleuren een converter zonder keuzelijst met standaardkleuren.
-        public override TypeConverter   Converter       => IsColor ? Converter_ : _p.Converter;
+        public override TypeConverter   Converter       => IsColor ? NoListConverter : _p.Converter;
         public override Type            ComponentType   => _p.ComponentType;
         public override bool            IsReadOnly      => _p.IsReadOnly;
         public override Type            PropertyType    => _p.PropertyType;
